@@ -92,7 +92,7 @@ internal static class Dialogs
 			InitWinForms();
 			result = show();
 		});
-		thread.SetApartmentState(ApartmentState.STA);
+		thread.TrySetApartmentState(ApartmentState.STA);
 		thread.Start();
 		thread.Join();
 		return result;

@@ -80,7 +80,7 @@ internal sealed class TrayApp : ApplicationContext
             try { Application.Run(app); }
             finally { app.RemoveIcon(); }
         });
-        thread.SetApartmentState(ApartmentState.STA);
+        thread.TrySetApartmentState(ApartmentState.STA);
         thread.Start();
         thread.Join();
     }

@@ -12,7 +12,12 @@ namespace CasualtiesAnalyzer.Viewer;
 /// </summary>
 internal static class UpdateCheck
 {
-    public const string VersionUrl = "https://viewer-site.example/CasualtiesAnalyzer/version.txt";
+    /// <summary>
+    /// The published version file. CASUALTIESANALYZER_VERSION_URL points it at another server,
+    /// such as one on this machine.
+    /// </summary>
+    public static string VersionUrl = Environment.GetEnvironmentVariable("CASUALTIESANALYZER_VERSION_URL")
+        ?? "https://viewer-site.example/CasualtiesAnalyzer/version.txt";
 
     /// <summary>The version, if one should be announced this launch; null otherwise.</summary>
     public static Version? ToAnnounce(string? latestText, Version current, Version? dismissed)
