@@ -321,7 +321,7 @@ namespace CasualtiesAnalyzer
         private static float[] Vec(Vector3 v) => new[] { R(v.x), R(v.y) };
 
         // One sprite as a PNG of its rectangle: the texture can be bigger.
-        private static byte[] SpritePng(Sprite s, Dictionary<Texture, SpeciesPortraits.Pixels> cache)
+        internal static byte[] SpritePng(Sprite s, Dictionary<Texture, SpeciesPortraits.Pixels> cache)
         {
             // The cache is keyed by texture, so several sprites from one atlas read its pixels
             // only once; an unreadable texture yields null and the sprite is skipped.

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 
 namespace CasualtiesAnalyzer
 {
-    internal static class PatchUtil
+    internal static partial class PatchUtil
     {
         // Whether the body is the one the current recording follows.
         public static bool IsLocal(Body b)
@@ -37,14 +37,6 @@ namespace CasualtiesAnalyzer
             }
             catch { }
             return item.id ?? item.name;
-        }
-
-        // Event-reading code runs inside the game's own methods; a failure there
-        // must only drop one event.
-        public static void Safe(Action a)
-        {
-            try { a(); }
-            catch (Exception e) { Plugin.Log.LogDebug("An event hook did not complete: " + e.Message); }
         }
     }
 

@@ -12,7 +12,7 @@ using TMPro;
 namespace CasualtiesAnalyzer
 {
     // Shared error catching for the game patches. A failure in anything we add must never get in the game's way.
-    internal static class PatchUtil
+    internal static partial class PatchUtil
     {
         public static void Safe(Action action)
         {

@@ -198,7 +198,7 @@ namespace CasualtiesAnalyzer
                 }
                 try
                 {
-                    harmony.PatchAll(t);
+                    harmony.CreateClassProcessor(t).Patch();
                 }
                 catch (Exception ex)
                 {

@@ -245,7 +245,7 @@ internal sealed class RunRecorder : MonoBehaviour
                     // LogToConsole is looked up and invoked through reflection. The coroutine ends
                     // after this one attempt whether or not the call succeeds.
                     AccessTools.Method(typeof(ConsoleScript), "LogToConsole")
-                        .Invoke(console, new object[] { "CasualtiesAnalyzer " + Plugin.PluginVersion + " started" });
+                        .Invoke(console, new object[] { "CasualtiesAnalyzer " + Plugin.Version + " started" });
                 }
                 catch (Exception ex)
                 {
@@ -546,7 +546,7 @@ internal sealed class RunRecorder : MonoBehaviour
             ["gameRunTimeAtStart"] = Math.Round(_rtBase, 3),
             ["resumed"] = resumedFromUnlinked,
             ["multiplayer"] = _mpRole,
-            ["modVersion"] = Plugin.PluginVersion,
+            ["modVersion"] = Plugin.Version,
             ["gameVersion"] = store.Session.gameVersion,
             ["sampleInterval"] = Plugin.SampleInterval.Value,
             ["vitals"] = Vitals.Keys,

@@ -117,7 +117,9 @@ public sealed class NotifyIcon : IDisposable
     public Icon? Icon { get; set; }
     public string Text { get; set; } = "";
     public ContextMenuStrip? ContextMenuStrip { get; set; }
+#pragma warning disable CS0067 // a terminal has nothing to double-click
     public event EventHandler? DoubleClick;
+#pragma warning restore CS0067
 
     public bool Visible
     {
