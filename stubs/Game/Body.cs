@@ -242,8 +242,9 @@ public class Vomiter : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void VomitBlood()
     {
-        Vomit();
-        GetComponent<Body>().bloodVolume -= 3f;
+        var body = GetComponent<Body>();
+        body.hunger = Mathf.Max(0f, body.hunger - 15f);
+        body.bloodVolume -= 3f;
     }
 }
 

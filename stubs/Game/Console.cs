@@ -142,9 +142,10 @@ public class ConsoleScript : MonoBehaviour
         Add("exit", "Save and exit, as from the pause menu.", args => WorldGeneration.world.SaveAndExit());
         Add("menu", "Goes back to the main menu without saving.", args => MainMenu.Open());
         Add("finish", "Finishes the run.", args => PlayerCamera.main.Finish());
-        Add("screen", "Shows what is drawn on the screen.", args =>
+        Add("screen", "Shows what is drawn on the screen: x,y and text.", args =>
         {
-            foreach (var label in GUI.Drawn) LogToConsole("[screen] " + Regex.Replace(label, "<[^>]*>", ""));
+            foreach (var (position, text) in GUI.Drawn)
+                LogToConsole($"[screen] {position.x:0},{position.y:0} {Regex.Replace(text, "<[^>]*>", "")}");
         });
         Add("quit", "Closes the game.", args => Application.Quit());
     }

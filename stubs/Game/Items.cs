@@ -157,9 +157,10 @@ public class MoodleManager : MonoBehaviour
     public readonly List<string> moodles = new List<string>();
     float _next;
 
+    // The list is left as it was while there is no living body to read.
     void Update()
     {
-        if (Time.time < _next) return;
+        if (Time.time < _next || PlayerCamera.main == null || !PlayerCamera.main.body.alive) return;
         _next = Time.time + 1f;
         UpdateMoodles();
     }
@@ -168,8 +169,7 @@ public class MoodleManager : MonoBehaviour
     public void UpdateMoodles()
     {
         moodles.Clear();
-        var b = PlayerCamera.main != null ? PlayerCamera.main.body : null;
-        if (b == null || !b.alive) return;
+        var b = PlayerCamera.main.body;
         if (b.hunger < 30f) AddMoodle(b.hunger < 10f ? 3 : 1, "hunger", b.hunger < 10f ? "Starving" : "Hungry", "Eat something.", b.hunger < 10f);
         if (b.thirst < 30f) AddMoodle(b.thirst < 10f ? 3 : 1, "thirst", b.thirst < 10f ? "Dehydrated" : "Thirsty", "Drink something.", b.thirst < 10f);
         if (b.totalBleedSpeed > 0.02f) AddMoodle(2, "blood", "<b>Bleeding</b>", "You are losing blood.", b.totalBleedSpeed > 0.134f);

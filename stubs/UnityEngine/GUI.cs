@@ -47,20 +47,18 @@ namespace UnityEngine
 
     public static class GUI
     {
-        static List<string> _drawing = new List<string>();
+        static List<(Rect, string)> _drawing = new List<(Rect, string)>();
 
         public static GUISkin skin { get; } = new GUISkin();
 
-        /// <summary>The labels drawn in the last frame, in order.</summary>
-        public static IReadOnlyList<string> Drawn { get; private set; } = new List<string>();
+        /// <summary>The labels drawn in the last frame, in order, with where they were drawn.</summary>
+        public static IReadOnlyList<(Rect position, string text)> Drawn { get; private set; } = _drawing;
 
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => _drawing.Add(content.text);
-
-        public static void Label(Rect position, string text, GUIStyle style) => _drawing.Add(text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => _drawing.Add((position, content.text));
 
         internal static void BeginFrame()
         {
-            Drawn = _drawing = new List<string>();
+            Drawn = _drawing = new List<(Rect, string)>();
         }
     }
 }

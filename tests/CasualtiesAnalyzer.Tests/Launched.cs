@@ -102,3 +102,34 @@ sealed class Launched : IDisposable
         return dir;
     }
 }
+
+/// <summary>A published version file, served on this machine.</summary>
+sealed class VersionFile : IDisposable
+{
+    readonly HttpListener _server = new();
+    int _served;
+
+    public VersionFile(string version)
+    {
+        var port = Launched.FreePort();
+        Url = $"http://127.0.0.1:{port}/version.txt";
+        _server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _server.Start();
+        Task.Run(() =>
+        {
+            while (_server.IsListening)
+            {
+                var context = _server.GetContext();
+                context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(version + "\n"));
+                context.Response.Close();
+                Interlocked.Increment(ref _served);
+            }
+        });
+    }
+
+    public string Url { get; }
+    public int Served => _served;
+
+    public void Dispose() => _server.Close();
+}
+

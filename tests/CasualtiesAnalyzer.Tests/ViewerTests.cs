@@ -8,7 +8,6 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using Xunit;
 
 namespace CasualtiesAnalyzer.Tests;
 
@@ -260,24 +259,10 @@ public sealed class ViewerStartTests
     [Fact]
     public void UpdateCheck_KeptVersionIsNotAskedAgain()
     {
-        using var server = new HttpListener();
-        var port = Launched.FreePort();
-        server.Prefixes.Add($"http://127.0.0.1:{port}/");
-        server.Start();
-        var served = 0;
-        _ = Task.Run(() =>
-        {
-            while (server.IsListening)
-            {
-                var context = server.GetContext();
-                context.Response.OutputStream.Write("0.2.0\n"u8);
-                context.Response.Close();
-                Interlocked.Increment(ref served);
-            }
-        });
+        using var published = new VersionFile("0.2.0");
         var env = new Dictionary<string, string>
         {
-            ["CASUALTIESANALYZER_VERSION_URL"] = $"http://127.0.0.1:{port}/version.txt",
+            ["CASUALTIESANALYZER_VERSION_URL"] = published.Url,
             ["XDG_DATA_HOME"] = Launched.TempDir(),
         };
         var settings = Path.Combine(env["XDG_DATA_HOME"], "CasualtiesAnalyzer", "viewer-settings.json");
@@ -292,9 +277,8 @@ public sealed class ViewerStartTests
         }
 
         using var second = new Viewer(Launched.TempDir(), env, updateCheck: true);
-        Assert.True(Launched.Until(() => served == 2));
+        Assert.True(Launched.Until(() => published.Served == 2));
         Thread.Sleep(500);
         Assert.DoesNotContain("[dialog]", second.Process.Out);
-        server.Stop();
     }
 }
