@@ -1,23 +1,26 @@
 /*
  * The host's part of the game with BepInEx, and no more: it sets the settings and save folders
  * under DIR, starts the game at its main menu, loads the plugins as BepInEx's chainloader does
- * (a GameObject each, AddComponent, the PluginInfos entry), then hands each line of standard input
- * to the game's console and runs a frame. At the end of input it closes the game.
+ * (a GameObject each, AddComponent, the PluginInfos entry; with --multiplayer the multiplayer mod
+ * first, as the analyzer's soft dependency orders them), then hands each line of standard input to
+ * the game's console and runs a frame. At the end of input it closes the game.
  *
- *     dotnet run --project example/GameHost -- --game DIR
+ *     dotnet run --project example/GameHost -- --game DIR [--multiplayer]
  */
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
 
 string? game = null;
+var multiplayer = false;
 for (var i = 0; i < args.Length; i++)
 {
     if (args[i] == "--game" && i + 1 < args.Length) game = args[++i];
+    else if (args[i] == "--multiplayer") multiplayer = true;
 }
 if (game is null)
 {
-    Console.Error.WriteLine("Usage: GameHost --game DIR");
+    Console.Error.WriteLine("Usage: GameHost --game DIR [--multiplayer]");
     return 2;
 }
 
@@ -26,6 +29,7 @@ Paths.ConfigPath = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "conf
 Application.persistentDataPath = Directory.CreateDirectory(Path.Combine(game, "persistent")).FullName;
 
 MainMenu.Boot();
+if (multiplayer) Load(typeof(Together.TogetherPlugin));
 Load(typeof(CasualtiesAnalyzer.Plugin));
 
 string? line;

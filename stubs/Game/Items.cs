@@ -56,7 +56,7 @@ public class Item : MonoBehaviour
                 // A jab in the left arm, which leaves its mark on the wound panel.
                 var arm = body.limbs[2];
                 arm.skinHealth = Mathf.Max(0f, arm.skinHealth - 2f);
-                WoundView.view.AddMark(2, "injectionWound");
+                WoundView.view.AddMark(2, "injectionWound", arm);
                 break;
             case "bandage":
                 var bleeding = body.limbs.OrderByDescending(l => l.totalBleedAmount).First();

@@ -46,7 +46,7 @@ public class MainMenu : MonoBehaviour
     }
 
     /// <summary>cInfo is [height, age, specimen number, firmware].</summary>
-    internal static Body StartRun(int species, string mode, int[] cInfo, int depth, int loops, double runTime)
+    public static Body StartRun(int species, string mode, int[] cInfo, int depth, int loops, double runTime)
     {
         SceneManager.LoadScene("SampleScene");
         WorldGeneration.runSettings = new Dictionary<string, object> { ["mode"] = mode, ["species"] = species, ["seed"] = cInfo[2] };
@@ -63,25 +63,9 @@ public class MainMenu : MonoBehaviour
         worldObject.AddComponent<FluidManager>();
         worldObject.AddComponent<MoodleManager>();
 
-        var player = new GameObject("Player");
-        var body = player.AddComponent<Body>();
-        body.charType = species;
-        body.talker = player.AddComponent<Talker>();
-        body.vomiter = player.AddComponent<Vomiter>();
-        player.AddComponent<Painkillers>();
-        body.limbs = Parts.Select(p =>
-        {
-            var part = new GameObject(p.id);
-            part.transform.SetParent(player.transform);
-            var limb = part.AddComponent<Limb>();
-            limb.body = body;
-            limb.fullName = p.fullName;
-            limb.isHead = p.id == "Head";
-            limb.isVital = p.id == "Head" || p.id == "Torso";
-            return limb;
-        }).ToArray();
+        var body = CreateBody("Player", species);
         var bottle = new GameObject("water_bottle");
-        bottle.transform.SetParent(player.transform);
+        bottle.transform.SetParent(body.transform);
         bottle.AddComponent<WaterContainerItem>().id = "water_bottle";
 
         var camera = new GameObject("Main Camera");
@@ -102,6 +86,29 @@ public class MainMenu : MonoBehaviour
         }
 
         WoundView.Build(body, cInfo);
+        return body;
+    }
+
+    /// <summary>A character's body with its limbs, in the current scene.</summary>
+    public static Body CreateBody(string name, int species)
+    {
+        var holder = new GameObject(name);
+        var body = holder.AddComponent<Body>();
+        body.charType = species;
+        body.talker = holder.AddComponent<Talker>();
+        body.vomiter = holder.AddComponent<Vomiter>();
+        holder.AddComponent<Painkillers>();
+        body.limbs = Parts.Select(p =>
+        {
+            var part = new GameObject(p.id);
+            part.transform.SetParent(holder.transform);
+            var limb = part.AddComponent<Limb>();
+            limb.body = body;
+            limb.fullName = p.fullName;
+            limb.isHead = p.id == "Head";
+            limb.isVital = p.id == "Head" || p.id == "Torso";
+            return limb;
+        }).ToArray();
         return body;
     }
 
@@ -288,6 +295,7 @@ public class PlayerCamera : MonoBehaviour
         ShowEndScreen("<b>RUN COMPLETE</b>", "", "Escaped the facility");
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TryCraft(Recipe recipe) => recipe.result.SpawnResult();
 
     void ShowEndScreen(string title, string blank, string outcome)
@@ -349,11 +357,13 @@ public class WoundView : MonoBehaviour
         };
     }
 
-    /// <summary>Puts a wound mark on a limb's picture, named as the game names its marks.</summary>
-    internal void AddMark(int limbIndex, string mark)
+    /// <summary>Puts a wound mark on a limb's picture, named as the game names its marks; limb pins it to one limb.</summary>
+    public OnLimbWound AddMark(int limbIndex, string mark, Limb limb)
     {
         var picture = limbImages[limbIndex].rectTransform;
-        Picture(mark, picture, 0f, 0f, 8f, 8f, Resources.Load<Sprite>("Special/" + mark)).gameObject.AddComponent<OnLimbWound>().limb = PlayerCamera.main.body.limbs[limbIndex];
+        var wound = Picture(mark, picture, 0f, 0f, 8f, 8f, Resources.Load<Sprite>("Special/" + mark)).gameObject.AddComponent<OnLimbWound>();
+        wound.limb = limb;
+        return wound;
     }
 
     static RectTransform Ui(string name, Transform parent, float x, float y, float w, float h)

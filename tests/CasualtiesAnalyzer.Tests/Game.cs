@@ -23,8 +23,11 @@ sealed class Game
     public string Config => Path.Combine(Dir, "BepInEx", "config", "my.melrira.casualtiesanalyzer.cfg");
     public string SaveLink => Path.Combine(Dir, "persistent", "casualtiesanalyzer_save.json");
 
-    public Launched Start(params string[] args) =>
-        Launched.Start(Launched.Output("example/GameHost", "GameHost"), ["--game", Dir, .. args], Env);
+    /// <summary>Whether the game is started with the multiplayer mod.</summary>
+    public bool Multiplayer;
+
+    public Launched Start() =>
+        Launched.Start(Launched.Output("example/GameHost", "GameHost"), ["--game", Dir, .. Multiplayer ? new[] { "--multiplayer" } : []], Env);
 
     /// <summary>Types the lines, closes the input (which closes the game) and returns what it printed.</summary>
     public string Play(params string[] lines)
