@@ -20,7 +20,7 @@ public sealed class PlayedRun
     public PlayedRun()
     {
         Output = Game.Play(
-            "newgame 1", "wait 3",
+            "newgame 1", "set hunger 20", "wait 3",
             "say Hello there", "say Hello there", "say", "achieve FIRST_STEPS",
             "use syringe", "wear helmet", "eat 10", "eat 15", "drink 20", "wait 4", "eat 5",
             "vomit", "vomitblood", "laststand", "set skills.RES 4", "set skills.STR 0",
@@ -87,7 +87,7 @@ public sealed class PlayedRunTests(PlayedRun played) : IClassFixture<PlayedRun>
     {
         Assert.Subset(Game.Types(played.Events).ToHashSet(), new HashSet<string>
         {
-            "speech", "achievement", "use_item", "wear", "eat", "drink", "vomit", "vomit_blood", "last_stand",
+            "speech", "achievement", "use_item", "wear", "eat", "drink", "vomit", "vomit_blood", "last_stand", "moodle_snapshot",
             "moodle_on", "moodle_change", "moodle_off", "craft", "unconscious_on", "unconscious_off", "danger_on",
             "danger_off", "limb_broken_on", "bleeding_on", "bleeding_off", "skill_up", "skill_down",
         });
