@@ -33,8 +33,8 @@ public interface IWin32Window
 
 public static class Application
 {
-    // The message loop of the thread inside Run; a tray click is handed to it.
-    static BlockingCollection<Action>? _loop;
+    // The message loop's queue: a tray click waits here for the thread inside Run.
+    static readonly BlockingCollection<Action> Messages = new();
 
     public static bool SetHighDpiMode(HighDpiMode highDpiMode) => true;
 
@@ -44,28 +44,20 @@ public static class Application
 
     public static void Run(ApplicationContext context)
     {
-        var loop = new BlockingCollection<Action>();
-        _loop = loop;
-        context.Loop = loop;
-        foreach (var message in loop.GetConsumingEnumerable()) message();
-        _loop = null;
+        while (!context.Exited)
+            if (Messages.TryTake(out var message, 100)) message();
     }
 
-    internal static void Post(Action message)
-    {
-        var loop = _loop;
-        if (loop is null || loop.IsAddingCompleted) message();
-        else loop.Add(message);
-    }
+    internal static void Post(Action message) => Messages.Add(message);
 }
 
 public class ApplicationContext
 {
-    internal BlockingCollection<Action>? Loop;
+    internal volatile bool Exited;
 
     public void ExitThread() => ExitThreadCore();
 
-    protected virtual void ExitThreadCore() => Loop?.CompleteAdding();
+    protected virtual void ExitThreadCore() => Exited = true;
 }
 
 public static class SystemInformation
