@@ -176,12 +176,6 @@ public class Limb : MonoBehaviour
 
     public float GetInfectionSpeed() => infected ? 0.5f + infectionAmount * 0.01f : 0f;
 
-    void Update()
-    {
-        if (infected) infectionAmount = Mathf.Min(100f, infectionAmount + GetInfectionSpeed() * Time.deltaTime);
-        if (broken && splinted) boneHealTimer += Time.deltaTime;
-    }
-
     /// <summary>A blow or a fall: skin and muscle, bleeding past 15, a broken bone past 30, and the brain for the head.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ImpactDamage(float amount)

@@ -13,15 +13,12 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
         public static float realtimeSinceStartup => time;
-        public static int frameCount { get; private set; }
 
         internal static void Advance(float seconds)
         {
             deltaTime = seconds;
             time += seconds;
-            frameCount++;
         }
     }
 
@@ -56,7 +53,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
     }
 
     public static class Screen

@@ -20,7 +20,6 @@ namespace UnityEngine
 
         public int width { get; protected set; }
         public int height { get; protected set; }
-        public virtual bool isReadable => true;
     }
 
     public sealed class Texture2D : Texture
@@ -33,8 +32,6 @@ namespace UnityEngine
             this.height = height;
             pixels = new Color32[width * height];
         }
-
-        public override bool isReadable => _readable;
 
         Color32[] Readable() => _readable ? pixels : throw new InvalidOperationException($"Texture '{name}' is not readable.");
 
@@ -151,11 +148,10 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
         public Vector2 textureRectOffset => Vector2.zero;
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture.name };
+            new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit, name = texture.name };
     }
 
     public sealed class Canvas : Behaviour
@@ -181,7 +177,6 @@ namespace UnityEngine.UI
     public class Image : Behaviour
     {
         public Sprite sprite { get; set; }
-        public Color color { get; set; } = new Color(1f, 1f, 1f);
         public RectTransform rectTransform => (RectTransform)transform;
     }
 }

@@ -100,9 +100,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-
-        /// <summary>The first live object with this name, as GameObject.Find gives.</summary>
-        public static GameObject Find(string name) => all.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }
 
     public class Component : Object
@@ -193,11 +190,7 @@ namespace UnityEngine
         }
     }
 
-    public class CustomYieldInstruction
-    {
-    }
-
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
+    public sealed class WaitForSecondsRealtime
     {
         public WaitForSecondsRealtime(float time) => waitTime = time;
         public float waitTime { get; set; }
