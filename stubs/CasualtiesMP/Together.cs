@@ -167,7 +167,7 @@ namespace Together
         {
             if (result.liquid)
             {
-                var bottle = crafter.transform.Cast<Transform>().Select(t => t.GetComponent<WaterContainerItem>()).FirstOrDefault(c => c != null);
+                var bottle = WaterContainerItem.CarriedBy(crafter);
                 if (bottle != null) bottle.AddLiquid(result.id, result.amount);
                 return;
             }

@@ -80,6 +80,10 @@ public class WaterContainerItem : Item
     public float capacity = 100f;
     public float contents;
 
+    /// <summary>The bottle a body carries, or null.</summary>
+    public static WaterContainerItem CarriedBy(Body body) =>
+        body.transform.Cast<Transform>().Select(t => t.GetComponent<WaterContainerItem>()).FirstOrDefault(c => c != null);
+
     /// <summary>Pours in what fits and returns how much that was.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float AddLiquid(string liquid, float amount)
@@ -102,7 +106,7 @@ public class RecipeResult
         var body = PlayerCamera.main.body;
         if (liquid)
         {
-            var bottle = body.transform.Cast<Transform>().Select(t => t.GetComponent<WaterContainerItem>()).FirstOrDefault(c => c != null);
+            var bottle = WaterContainerItem.CarriedBy(body);
             var added = bottle != null ? bottle.AddLiquid(id, amount) : 0f;
             Debug.Log(added > 0f ? $"Poured {added:0} {id} into the bottle." : "There is nowhere to put it.");
             return;
