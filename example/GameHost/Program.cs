@@ -29,7 +29,8 @@ Paths.ConfigPath = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "conf
 Application.persistentDataPath = Directory.CreateDirectory(Path.Combine(game, "persistent")).FullName;
 
 MainMenu.Boot();
-if (multiplayer) Load(typeof(Together.TogetherPlugin));
+// By its name, as BepInEx loads a plugin's file: without --multiplayer the mod's assembly stays unloaded.
+if (multiplayer) Load(Type.GetType("Together.TogetherPlugin, CasualtiesMP", throwOnError: true)!);
 Load(typeof(CasualtiesAnalyzer.Plugin));
 
 string? line;

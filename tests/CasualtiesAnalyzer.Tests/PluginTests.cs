@@ -130,6 +130,8 @@ public sealed class PlayedRunTests(PlayedRun played) : IClassFixture<PlayedRun>
     {
         Assert.Subset(played.OfType("damage").Select(e => (string)e["data"]!["label"]!).ToHashSet(),
             new HashSet<string> { "Item: Syringe", "Fall or impact", "Unknown source", "Console command", "Explosion" });
+        // Without the multiplayer mod its assembly is not loaded, so only the game's own writers are measured.
+        Assert.Contains("Patched 8 damage methods", played.Output);
     }
 
     [Fact]
