@@ -132,7 +132,7 @@ internal static class Limbs
                 try
                 {
                     // If the game's condition throws, the sprite is treated as not shown.
-                    if (wound.cond != null && wound.cond(l)) continue;
+                    if (wound.cond != null && !wound.cond(l)) continue;
                 }
                 catch
                 {

@@ -242,7 +242,7 @@ public class Vomiter : MonoBehaviour
     }
 }
 
-/// <summary>A wound mark over a limb's picture; cond says when it is hidden.</summary>
+/// <summary>A wound mark over a limb's picture; cond says when it is shown.</summary>
 public class OnLimbWound : MonoBehaviour
 {
     public Limb limb;

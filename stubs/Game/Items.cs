@@ -53,10 +53,10 @@ public class Item : MonoBehaviour
         switch (id)
         {
             case "syringe":
-                // A jab in the left arm, which leaves its mark on the wound panel.
+                // A jab in the left arm, which leaves its mark on the wound panel while the skin is hurt.
                 var arm = body.limbs[2];
                 arm.skinHealth = Mathf.Max(0f, arm.skinHealth - 2f);
-                WoundView.view.AddMark(2, "injectionWound", arm);
+                WoundView.view.AddMark(2, "injectionWound", arm).cond = l => l.skinHealth < 100f;
                 break;
             case "bandage":
                 var bleeding = body.limbs.OrderByDescending(l => l.totalBleedAmount).First();
