@@ -38,7 +38,7 @@ namespace CasualtiesAnalyzer
                     : "No update notice to hide.")), null));
 
             // The note about recording is added only when recording is off at load.
-            Log("CasualtiesAnalyzer 0.1.0.26 loaded." + (Plugin.RecordRuns.Value ? "" : " Recording is off."));
+            Log(Plugin.Name + " " + Plugin.Version + " loaded." + (Plugin.RecordRuns.Value ? "" : " Recording is off."));
         }
 
         private static void Add(string name, string description, ConfigEntry<bool> entry, string label,

@@ -32,7 +32,7 @@ namespace CasualtiesAnalyzer
         /// </summary>
         internal const string OldGuid = "casualtiesknown.casualtiesanalyzer";
         public const string Name = "CasualtiesAnalyzer";
-        public const string Version = "0.1.0.26";
+        public const string Version = BuildVersion.Value;
 
         /// <summary>
         /// Set first thing in Awake; members that could run before that use Log?. instead.

@@ -47,7 +47,7 @@ namespace CasualtiesAnalyzer
         public int deepestLayer;
         public int markerCount;
         public string gameVersion;
-        public string modVersion = "0.1.0.26";
+        public string modVersion = Plugin.Version;
     }
 
     /// <summary>
