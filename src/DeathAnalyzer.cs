@@ -104,7 +104,8 @@ namespace CasualtiesAnalyzer
                     switch (top.label)
                     {
                         // Unmistakable on their own - these never cause other brain damage.
-                        case "Hyperthermia": case "Water intoxication": case "Stroke": case "Radiation poisoning":
+                        case DamageAttribution.TooHot: case DamageAttribution.TooMuchWater:
+                        case DamageAttribution.Stroke: case DamageAttribution.Radiation:
                             primary = top.label; break;
                         default:
                             // Everything else is a symptom: blame the underlying condition if there is one.
@@ -149,7 +150,7 @@ namespace CasualtiesAnalyzer
 
             foreach (var s in sessionTotals.Where(s => s.acute).Take(3))
             {
-                string origin = s.label == "Damage (synced from host)" ? "Hits synced from the host" : "Damage from " + InSentence(s.label);
+                string origin = s.label == DamageAttribution.SyncedHit ? "Hits synced from the host" : "Damage from " + InSentence(s.label);
                 contributing.Add(origin + " in the last 3 minutes");
             }
 
@@ -206,7 +207,7 @@ namespace CasualtiesAnalyzer
             switch (label)
             {
                 case "Console command": return "Killed by a console command";
-                case "Damage (synced from host)": return "Killed by a hit synced from the host";
+                case DamageAttribution.SyncedHit: return "Killed by a hit synced from the host";
                 default: return "Killed by " + InSentence(label);
             }
         }

@@ -323,7 +323,7 @@ internal sealed class RunRecorder : MonoBehaviour
         _rt = RunTime();
         // Refreshed every frame while brain health is 95 or more, so at death it marks when the
         // brain was last near full.
-        if (_body.brainHealth >= 95f) _brainHealthyAt = _rt;
+        if (_body.brainHealth >= DeathAnalyzer.BrainHealthyLevel) _brainHealthyAt = _rt;
 
         // Called every frame because it only compares two integers unless the layer changed or its
         // details are still pending.
