@@ -87,11 +87,11 @@ internal sealed class RunFiles {
         if (run == null) return null;
         Decorate(run, dir);
 
-        // The raw death reports named by the run index; the viewer renders them client-side.
+        // The raw death reports named in the run's death list; the viewer renders them client-side.
         var deathReports = new JsonArray();
-        if (run["deaths"] is JsonArray planned) {
-            foreach (JsonNode? planned_d in planned) {
-                string? name = planned_d?["file"]?.GetValue<string>();
+        if (run["deaths"] is JsonArray deaths) {
+            foreach (JsonNode? death in deaths) {
+                string? name = death?["file"]?.GetValue<string>();
                 if (name != null && Regex.IsMatch(name, @"^death-\d+\.json$")) {
                     if (ReadJson(Path.Combine(dir, name)) is { } report) deathReports.Add(report);
                 }
@@ -130,7 +130,7 @@ internal sealed class RunFiles {
     }
 
     /// <summary>
-    /// The absolute path of a wave map dump, or null when there is none.
+    /// The absolute path of a layer map, or null when there is none.
     /// </summary>
     public string? MapPath(string id, int ordinal) {
         string? dir = RunDir(id);
