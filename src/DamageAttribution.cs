@@ -548,9 +548,9 @@ internal static class DamageAttribution
             label = Humanize(typeName);
         }
 
-        // itemLambda is true for every method whose outer type is Item, not only lambdas, so any
-        // of them can take the item-use label.
-        return new SourceInfo { key = key, label = label, continuous = continuous, sync = sync, itemLambda = typeName == "Item" };
+        // onItem is true for every method whose outer type is Item, so any of them can take the
+        // item-use label.
+        return new SourceInfo { key = key, label = label, continuous = continuous, sync = sync, onItem = typeName == "Item" };
     }
 
     /// <summary>
@@ -1052,7 +1052,7 @@ internal static class DamageAttribution
         var label = info.label;
         // ItemContext is set by other code, so the label reflects whatever item use was last set
         // when the write happened.
-        if (info.itemLambda && !string.IsNullOrEmpty(ItemContext))
+        if (info.onItem && !string.IsNullOrEmpty(ItemContext))
         {
             label = "Item: " + ItemContext;
         }
@@ -1423,7 +1423,7 @@ internal static class DamageAttribution
         public string label;
         public bool continuous;
         public bool sync;
-        public bool itemLambda;
+        public bool onItem;
     }
 
     /// <summary>

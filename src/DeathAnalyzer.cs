@@ -57,9 +57,9 @@ namespace CasualtiesAnalyzer
             var finalTotals = DamageAttribution.TotalsInWindow(windowSeconds);       // what killed, this window
             // The 3-minute totals feed the outside contributors, and the 10-second tail tests for
             // a single killing blow.
-            var sessionTotals = DamageAttribution.TotalsInWindow(60.0 * 3);
+            var recentTotals = DamageAttribution.TotalsInWindow(60.0 * 3);
             var tailTotals = DamageAttribution.TotalsInWindow(MinWindowSeconds);
-            var finalHits = DamageAttribution.HitsInWindow(60.0 * 3);
+            var recentHits = DamageAttribution.HitsInWindow(60.0 * 3);
             float brainSum = finalTotals.Sum(s => s.brain);
             float brainTail = tailTotals.Sum(s => s.brain);
 
@@ -148,7 +148,7 @@ namespace CasualtiesAnalyzer
 
             // ---------------------------------------------------------------- Contributing (from outside)
 
-            foreach (var s in sessionTotals.Where(s => s.acute).Take(3))
+            foreach (var s in recentTotals.Where(s => s.acute).Take(3))
             {
                 string origin = s.label == DamageAttribution.SyncedHit ? "Hits synced from the host" : "Damage from " + InSentence(s.label);
                 contributing.Add(origin + " in the last 3 minutes");
@@ -183,7 +183,7 @@ namespace CasualtiesAnalyzer
                     ["final"] = finalTotals.Select(TotalToDict).ToList(), ["finalSeconds"] = windowSeconds,
                     ["session"] = DamageAttribution.SessionTotalsSorted().Select(TotalToDict).ToList(),
                 },
-                ["recentHits"] = finalHits.OrderByDescending(h => h.t).Take(25).Select(h => HitToDict(h, limbNames)).ToList(),
+                ["recentHits"] = recentHits.OrderByDescending(h => h.t).Take(25).Select(h => HitToDict(h, limbNames)).ToList(),
                 ["finalVitals"] = Vitals.ReadNamed(b),
                 ["limbs"] = Limbs.Snapshot(b),
                 ["moodles"] = c.moodles,

@@ -47,10 +47,10 @@ namespace CasualtiesAnalyzer
                 if (net == null) return;
                 // Non-public members are included, so properties are found regardless of their
                 // visibility.
-                var F = BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic;
-                _isRunning = net.GetProperty("IsRunning", F);
-                _isHost = net.GetProperty("IsHost", F);
-                _isClient = net.GetProperty("IsClient", F);
+                var flags = BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic;
+                _isRunning = net.GetProperty("IsRunning", flags);
+                _isHost = net.GetProperty("IsHost", flags);
+                _isClient = net.GetProperty("IsClient", flags);
             }
             catch (Exception e)
             {
