@@ -25,11 +25,11 @@ namespace CasualtiesAnalyzer
         /// Only "active" runs are rewritten by MarkStaleRunsInterrupted, and only "left" runs are
         /// offered by FindRejoinRun.
         /// </summary>
-        public string status = "active";            // active | ended | left | interrupted
+        public string status = "active";            // active | suspended | dead | completed | left | abandoned | interrupted
         public string runId;
         public string createdUtc;
         public string updatedUtc;
-        public string statusDetail;                 // for status == interrupted
+        public string statusDetail;                 // readable reason for the status
         public CharacterInfo character;
         public ModeInfo mode = new ModeInfo();
         public Dictionary<string, object> runSettings;
@@ -90,10 +90,10 @@ namespace CasualtiesAnalyzer
         /// A null end reason on the last session is what MarkStaleRunsInterrupted turns into
         /// "crash".
         /// </summary>
-        public string endReason;    // ended | engine-exit | crash | null
+        public string endReason;    // save_exit | death | completed | left | app_quit | quit | crash | null
         public string multiplayer;
         public string gameVersion;
-        public bool rejoined;       // a rejoin was prepared from this session; the next one follows its file
+        public bool rejoined;       // this session continued a left multiplayer run
     }
 
     internal sealed class LayerVisit
@@ -102,13 +102,13 @@ namespace CasualtiesAnalyzer
         public int layer;
         public int loop;
         public string title;
-        public string modifier;             // mapInteractionType on the entered tile
+        public string modifier;             // the layer's prefix text
         public string modifierDescription;
         public int session;
         public double enterRunTime;
         public double? exitRunTime;
         public string enterUtc;
-        public string exit;                 // exit prompt name
+        public string exit;                 // descended | saved | died | completed | left | quit
         public MapInfo map;
     }
 
@@ -126,7 +126,7 @@ namespace CasualtiesAnalyzer
         public string file;
         public double runTime;
         public string utc;
-        public string cause;                // main.deadData.reason.title + name, empty if none
+        public string cause;                // the primary cause from the death report
         public bool revived;                // multiplayer
     }
 
